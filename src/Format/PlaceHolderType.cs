@@ -1,0 +1,61 @@
+namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Format
+{
+    /// <summary>
+    /// Format placeholder kinds; the names are case-sensitive, so a and A, or e and E, are distinct
+    /// members.
+    /// </summary>
+    public enum PlaceHolderType
+    {
+        Unknown = 0,
+        No = 1,
+        a = 2,
+        A = 3,
+        c = 4,
+        d = 5,
+        e = 6,
+        E = 7,
+        f = 8,
+        g = 9,
+        G = 10,
+        i = 11,
+        n = 12,
+        o = 13,
+        p = 14,
+        s = 15,
+        u = 16,
+        x = 17,
+        X = 18,
+        hd = 19,
+        hi = 20,
+        ho = 21,
+        hu = 22,
+        hx = 23,
+        hX = 24,
+        hhd = 25,
+        ld = 26,
+        li = 27,
+        lo = 28,
+        lu = 29,
+        lx = 30,
+        lX = 31,
+        Le = 32,
+        LE = 33,
+        Lf = 34,
+        Lg = 35,
+        LG = 36,
+        _a = 37,
+        b = 38,
+        B = 39,
+        _c = 40,
+        _C = 41,
+        _e = 42,
+        _E = 43,
+        _f = 44,
+        _F = 45,
+        _g = 46,
+        _G = 47,
+        _s = 48,
+        _S = 49,
+        _v = 50
+    }
+}
