@@ -47,16 +47,16 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
          // the earlier content of that property.
          switch (fileType)
          {
-            case DrfWrapper.DrfFileType.Element:
+            case DrfWrapper.DrfFileType.DrfFileTypeLanguage:
                SetInitValue((IObjectType)drfObjecType, "ENU", drfFile);
                break;
-            case DrfWrapper.DrfFileType.Type:
+            case DrfWrapper.DrfFileType.DrfFileTypeType:
                SetInitValue((IObjectType)drfObjecType, "TYP", drfFile);
                break;
-            case DrfWrapper.DrfFileType.CommFault:
+            case DrfWrapper.DrfFileType.DrfFileTypeFunctionalProfile:
                SetInitValue((IObjectType)drfObjecType, "FPT", drfFile);
                break;
-            case DrfWrapper.DrfFileType.CommFMT:
+            case DrfWrapper.DrfFileType.DrfFileTypeFormat:
                SetInitValue((IObjectType)drfObjecType, "FMT", drfFile);
                break;
             // Unrecognised kinds write nothing, though the type may already have been created

@@ -211,14 +211,15 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
                     resolvedVersion = "v" + versions[progId.ToString()];
                 }
 
-                // The built-in check runs before any catalog is touched. A skipped file still
-                // falls through to the reading step below with catalog left null.
+                // The built-in check runs before any catalog is touched. A skipped file is only
+                // recorded and not read.
                 if (!overrideBuiltInTypes && AlreadyInBuiltIn(progId, context, serverPath))
                 {
                     if (!SkippedDrfList.ContainsKey(resolvedProgramId))
                     {
                         SkippedDrfList.Add(resolvedProgramId, resolvedProgramId);
                     }
+                    return;
                 }
                 else
                 {
@@ -264,8 +265,6 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
                     switch (fileType)
                     {
                         case DrfFileType.DrfFileTypeType:
-                            // When the file was skipped as built-in, catalog is null here, and
-                            // ReadHeaderInfo then dereferences it.
                             ReadTypeFile((TypeFileParser)file, catalog, progId, type, typeNumber);
                             drfBlueprintFactory.CreateDrfBlueprint(DrfFileType.DrfFileTypeType, file.sFileName, resolvedProgramId, resolvedVersion, context, serverPath);
                             break;
@@ -299,7 +298,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
             }
         }
 
-        private static void GetVersion(CatalogParser catalogParser, Dictionary<string, string> versions, Dictionary<string, string> programIDs, DrfFileType fileType, ushort fileNumber)
+        protected static void GetVersion(CatalogParser catalogParser, Dictionary<string, string> versions, Dictionary<string, string> programIDs, DrfFileType fileType, ushort fileNumber)
         {
             byte[] scopedProgramId = new byte[8];
             int[] truncation = { 0, 0, 0, 3, 5, 7, 8 };

@@ -278,7 +278,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 				// exactly the copied files.
 				if (!extension.Equals(".cat", StringComparison.OrdinalIgnoreCase))
 				{
-					string destFileName = tempDirPath + "\\" + System.IO.Path.GetFileName(drfFileName);
+					string destFileName = System.IO.Path.Combine(tempDirPath, System.IO.Path.GetFileName(drfFileName));
 					File.Copy(drfFileName, destFileName);
 					// Clears read-only and similar attributes so that the recursive delete in
 					// Import can remove the copies.
@@ -388,26 +388,26 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 				// filled before type files refer to them. File numbers are 1-based.
 				for (UInt16 i = 1; i <= catalogParser.numLangFiles; i++)
 				{
-					GetVersion(catalogParser, versions, programIds, DrfFileType.LANGUAGEFILE, i);
-					ReadOneFile(catalogParser, DrfFileType.LANGUAGEFILE, i, versions, programIds, overrideBuiltInTypes);
+					GetVersion(catalogParser, versions, programIds, DrfFileType.DrfFileTypeLanguage, i);
+					ReadOneFile(catalogParser, DrfFileType.DrfFileTypeLanguage, i, versions, programIds, overrideBuiltInTypes);
 				}
 
 				// get the data
 				for (UInt16 i = 1; i <= catalogParser.numTypeFiles; i++)
 				{
-					GetVersion(catalogParser, versions, programIds, DrfFileType.TYPEFILE, i);
-					ReadOneFile(catalogParser, DrfFileType.TYPEFILE, i, versions, programIds, overrideBuiltInTypes);
+					GetVersion(catalogParser, versions, programIds, DrfFileType.DrfFileTypeType, i);
+					ReadOneFile(catalogParser, DrfFileType.DrfFileTypeType, i, versions, programIds, overrideBuiltInTypes);
 				}
 
 				// there is no version information in fpt nor fmt files.
 				for (UInt16 i = 1; i <= catalogParser.numFPTFiles; i++)
 				{
-					ReadOneFile(catalogParser, DrfFileType.FPTFILE, i, versions, programIds, overrideBuiltInTypes);
+					ReadOneFile(catalogParser, DrfFileType.DrfFileTypeFunctionalProfile, i, versions, programIds, overrideBuiltInTypes);
 				}
 
 				for (UInt16 i = 1; i <= catalogParser.numFormatFiles; i++)
 				{
-					ReadOneFile(catalogParser, DrfFileType.FORMATFILE, i, versions, programIds, overrideBuiltInTypes);
+					ReadOneFile(catalogParser, DrfFileType.DrfFileTypeFormat, i, versions, programIds, overrideBuiltInTypes);
 				}
 			}
 
@@ -502,7 +502,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 				var progId = new ProgramId(programId);
 				string progIdAsString;
 				string version;
-				if (fileType == DrfFileType.FORMATFILE)
+				if (fileType == DrfFileType.DrfFileTypeFormat)
 				{
 					// Obtain the version from the respective language file.
 					string progIdFileName = System.IO.Path.GetFileNameWithoutExtension(drfFile.sFileName);
@@ -569,22 +569,22 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 					var drfBlueprintFactory = new DrfBlueprintFactory();
 					switch (fileType)
 					{
-						case DrfFileType.TYPEFILE:
+						case DrfFileType.DrfFileTypeType:
 							ReadTypeFile((TypeFileParser)drfFile, catalog, progId, type, typeNumber);
-							drfBlueprintFactory.CreateDrfBlueprint(DrfFileType.TYPEFILE, drfFile.sFileName, progIdAsString,
+							drfBlueprintFactory.CreateDrfBlueprint(DrfFileType.DrfFileTypeType, drfFile.sFileName, progIdAsString,
 																	version, operationContext, ServerPath);
 							break;
-						case DrfFileType.LANGUAGEFILE:
+						case DrfFileType.DrfFileTypeLanguage:
 							ReadLanguageFile((LanguageFileParser)drfFile, progId);
-							drfBlueprintFactory.CreateDrfBlueprint(DrfFileType.LANGUAGEFILE, drfFile.sFileName, progIdAsString,
+							drfBlueprintFactory.CreateDrfBlueprint(DrfFileType.DrfFileTypeLanguage, drfFile.sFileName, progIdAsString,
 																	version, operationContext, ServerPath);
 							break;
-						case DrfFileType.FPTFILE:
+						case DrfFileType.DrfFileTypeFunctionalProfile:
 							ReadFunctionalProfileFile((FunctionalProfileFileParser)drfFile, catalog, progId, typeNumber);
-							drfBlueprintFactory.CreateDrfBlueprint(DrfFileType.FPTFILE, drfFile.sFileName, progIdAsString,
+							drfBlueprintFactory.CreateDrfBlueprint(DrfFileType.DrfFileTypeFunctionalProfile, drfFile.sFileName, progIdAsString,
 																	version, operationContext, ServerPath);
 							break;
-						case DrfFileType.FORMATFILE:
+						case DrfFileType.DrfFileTypeFormat:
 							// get program id from Language File
 							string progIdFileName = System.IO.Path.GetFileNameWithoutExtension(drfFile.sFileName);
 							// A format file without a usable base name is ignored without
@@ -600,7 +600,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 							{
 								string progIdLangFile = programIds[progIdFileName];
 								string langVersion = "v" + versions[progIdLangFile];
-								drfBlueprintFactory.CreateDrfBlueprint(DrfFileType.FORMATFILE, drfFile.sFileName,
+								drfBlueprintFactory.CreateDrfBlueprint(DrfFileType.DrfFileTypeFormat, drfFile.sFileName,
 																		programIds[progIdFileName], langVersion,
 																		operationContext, ServerPath);
 							}
@@ -889,9 +889,9 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 			// reduce the scope, get the new progId and populate a new catalog
 			Scope tempScope = scope;
 			string tempProgId = progId.ToString();
-			// Walks down the scopes until Lns, loading each lower-scope catalog from the object
+			// Walks down the scopes until Worldwide, loading each lower-scope catalog from the object
 			// server. New custom types can then link to types that already exist there.
-			while (tempScope != Scope.Lns)
+			while (tempScope != Scope.Worldwide)
 			{
 				tempScope = DrfHelper.DecreaseScope(tempScope);
 				tempProgId = DrfHelper.GetScopedProgramId(tempProgId, tempScope);
@@ -1040,19 +1040,19 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 			DrfFileType type;
 			if (extension == ".enu")
 			{
-				type = DrfFileType.LANGUAGEFILE;
+				type = DrfFileType.DrfFileTypeLanguage;
 			}
 			else if (extension == ".typ")
 			{
-				type = DrfFileType.TYPEFILE;
+				type = DrfFileType.DrfFileTypeType;
 			}
 			else if (extension == ".fpt")
 			{
-				type = DrfFileType.FPTFILE;
+				type = DrfFileType.DrfFileTypeFunctionalProfile;
 			}
 			else
 			{
-				type = DrfFileType.FORMATFILE;
+				type = DrfFileType.DrfFileTypeFormat;
 			}
 
 			Int32 minorVer;

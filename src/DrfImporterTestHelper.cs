@@ -42,18 +42,21 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
                 {
                     // Resource files carry no type of their own, so the type number is 0; the same
                     // dictionary is passed for both registry arguments.
-                    ReadOneFile(parser, DrfFileType.Lang, context, serverPath, langFile, registry, registry, 0, DithType.DithRecource, false);
+                    GetVersion(parser, registry, registry, DrfFileType.DrfFileTypeLanguage, langFile);
+                    ReadOneFile(parser, DrfFileType.DrfFileTypeLanguage, context, serverPath, langFile, registry, registry, 0, DithType.DithRecource, false);
                 }
 
                 // Functional profiles live in a separate file type, while NVT, CPT and enum types
                 // are all read from application files.
                 if (type == DithType.DithFpt)
                 {
-                    ReadOneFile(parser, DrfFileType.Fpt, context, serverPath, fileNumber, registry, registry, typeNumber, type, false);
+                    GetVersion(parser, registry, registry, DrfFileType.DrfFileTypeFunctionalProfile, fileNumber);
+                    ReadOneFile(parser, DrfFileType.DrfFileTypeFunctionalProfile, context, serverPath, fileNumber, registry, registry, typeNumber, type, false);
                 }
                 else
                 {
-                    ReadOneFile(parser, DrfFileType.Application, context, serverPath, fileNumber, registry, registry, typeNumber, type, false);
+                    GetVersion(parser, registry, registry, DrfFileType.DrfFileTypeType, fileNumber);
+                    ReadOneFile(parser, DrfFileType.DrfFileTypeType, context, serverPath, fileNumber, registry, registry, typeNumber, type, false);
                 }
             }
         }

@@ -135,7 +135,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Factories
                 case DrfFieldType.Union:
                     return CreateContainer(catalog, (StructUnionNodeParser)nodeParser, nvt, fs, progId, scope);
 
-                case DrfFieldType.Enum:
+                case DrfFieldType.Enumeration:
                     return CreateEnumeration(catalog, (EnumNodeParser)nodeParser, fs);
 
                 case DrfFieldType.Array:
@@ -405,7 +405,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Factories
                     return "lon.pt.nvt.SignedLong";
                 case DrfFieldType.Unsigned32:
                     return "lon.pt.nvt.UnsignedLong";
-                case DrfFieldType.Enum:
+                case DrfFieldType.Enumeration:
                     return "lon.pt.nvt.Enumeration";
                 case DrfFieldType.Bitfield:
                     if (!isSigned)

@@ -14,6 +14,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
     using Otm;
     using Otm.OperationContext;
     using Otm.Template;
+    using Path = MELSALIO.WorkStation.IntegrationObjects.Simple.Communication.Path;
 
     /// <summary>
     /// Helper class for managing DRF-related actions.
@@ -28,14 +29,14 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
         public static Scope DecreaseScope(Scope scope)
         {
             // The numeric value of the scope is stepped down by one; anything that would fall
-            // below Mnp wraps to Sp, so Mnp and the lowest values both map to Sp.
+            // below Mnp wraps to Worldwide, so Mnp and the lowest values both map to Worldwide.
             var intVal = (int)scope;
             intVal--;
             // Relies on the enum ordering where Mnp is the lowest value still worth decrementing
-            // to, and Sp sits outside that lower run.
+            // to, and Worldwide sits outside that lower run.
             if (intVal < (int)Scope.Mnp)
             {
-                intVal = (int)Scope.Sp;
+                intVal = (int)Scope.Worldwide;
             }
 
             return (Scope)intVal;
@@ -70,7 +71,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
                     scopedProgramId = scopedProgramId.Remove(9);
                     scopedProgramId += "00:00:00:00:00";
                     break;
-                case Scope.Sp:
+                case Scope.Worldwide:
                     scopedProgramId = "00:00:00:00:00:00:00:00";
                     break;
                 // Any other scope returns the id unchanged.

@@ -39,7 +39,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
 
         /// <summary>
         /// The file type is chosen by extension, case-insensitively: .enu, .typ or .fpt, and
-        /// anything else is read as a resource file.
+        /// anything else is read as a format file.
         /// </summary>
         public string GetProgramId(string drfFile, out Version version)
         {
@@ -49,19 +49,19 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
             DrfFileType type;
             if(ext == ".enu")
             {
-                type = DrfFileType.Enu;
+                type = DrfFileType.DrfFileTypeLanguage;
             }
             else if(ext == ".typ")
             {
-                type = DrfFileType.Typ;
+                type = DrfFileType.DrfFileTypeType;
             }
             else if(ext == ".fpt")
             {
-                type = DrfFileType.Fpt;
+                type = DrfFileType.DrfFileTypeFunctionalProfile;
             }
             else
             {
-                type = DrfFileType.Drf;
+                type = DrfFileType.DrfFileTypeFormat;
             }
 
             string path = drfFile;

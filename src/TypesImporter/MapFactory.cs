@@ -88,13 +88,11 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
             }
         }
 
-        /// <summary>
-        /// The serialized bytes are not written here; only the type is looked up or created.
-        /// </summary>
         private static IObjectType SaveToType(Path serverPath, IOperationContext context, byte[] bytes, string programId, string version, out bool typeWasCreated)
         {
             var name = GetObjectName(programId, version);
             var obj = GetObjectType(name, context, serverPath, out typeWasCreated);
+            SetInitValue(obj, "MAP", bytes);
 
             return obj;
         }
