@@ -349,7 +349,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Factories
             int minVal = 0;
             int maxVal = 255;
 
-            if (fs.FieldType == DrfFieldType.Char)
+            if (fs.FieldType == DrfFieldType.Signed16)
             {
                 adjustedFieldType = DrfFieldType.Signed16;
                 minVal = -128;
