@@ -100,12 +100,12 @@ namespace MELSALIO.WorkStation.Lon.DrfWrapper
 			(ushort)(e == null ? 0 : e.Elements(member).Count(m => Xml.Flag(m, "mandatory") == mandatory));
 	}
 
-	/// <summary>A profile's CP member.</summary>
-	public class FPTCPParser
+	/// <summary>What a profile's NV and CP members share.</summary>
+	public abstract class FPTMemberParser
 	{
-		private readonly XElement e;
+		protected readonly XElement e;
 
-		internal FPTCPParser(XElement element)
+		internal FPTMemberParser(XElement element)
 		{
 			e = element;
 		}
@@ -115,25 +115,26 @@ namespace MELSALIO.WorkStation.Lon.DrfWrapper
 		public ushort memNumber => (ushort)Xml.Num(e, "memNumber");
 		public uint descIndex => (uint)Xml.Num(e, "descIndex");
 		public byte descScope => (byte)Xml.Num(e, "descScope");
+	}
+
+	/// <summary>A profile's CP member.</summary>
+	public class FPTCPParser : FPTMemberParser
+	{
+		internal FPTCPParser(XElement element) : base(element)
+		{
+		}
+
 		public ushort cptRefIndex => (ushort)Xml.Num(e, "cptRefIndex");
 		public byte cptRefScope => (byte)Xml.Num(e, "cptRefScope");
 	}
 
 	/// <summary>A profile's NV member; flags: 0x80 input, 0x40 polled, 0x20 ack, 0x10 repeated, 0x08 unack.</summary>
-	public class FPTNVParser
+	public class FPTNVParser : FPTMemberParser
 	{
-		private readonly XElement e;
-
-		internal FPTNVParser(XElement element)
+		internal FPTNVParser(XElement element) : base(element)
 		{
-			e = element;
 		}
 
-		public string name => Xml.Str(e, "name");
-		public bool mandatory => Xml.Flag(e, "mandatory");
-		public ushort memNumber => (ushort)Xml.Num(e, "memNumber");
-		public uint descIndex => (uint)Xml.Num(e, "descIndex");
-		public byte descScope => (byte)Xml.Num(e, "descScope");
 		public byte flags => (byte)Xml.Num(e, "flags");
 		public ushort nvtRefIndex => (ushort)Xml.Num(e, "nvtRefIndex");
 		public byte nvtRefScope => (byte)Xml.Num(e, "nvtRefScope");
