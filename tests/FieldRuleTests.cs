@@ -22,19 +22,13 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 		private IObjectType Import(string name)
 		{
 			ctx = new InMemoryOperationContext();
-			var known = new KnownLonTypes(ctx, ctx.DefaultServerPath, false);
-			foreach (var type in new LonTypesImporter().Load(Kits.Folder("fld-rules"), ctx, ctx.DefaultServerPath, false))
-			{
-				IInheritableType imported;
-				string message;
-				Assert.True(type.Import(ctx, known, out imported, out message, ctx.DefaultServerPath), type.FullOtmName);
-			}
+			Server.ImportAll(ctx, new LonTypesImporter().Load(Kits.Folder("fld-rules"), ctx, ctx.DefaultServerPath, false));
 			return Get<IObjectType>(Pkg + name);
 		}
 
-		private T Get<T>(string fullName)
+		private T Get<T>(string fullName) where T : class
 		{
-			return (T)ctx.GetObject(DrfHelper.OtmFullNameToPath(fullName, ctx.DefaultServerPath));
+			return Server.Get<T>(ctx, fullName);
 		}
 
 		private static IDeclaredInstanceDeclaration Inst(IObjectType owner, string name)

@@ -6,6 +6,7 @@ using MELSALIO.WorkStation.Lon.LonTypesLibrary.Types;
 using MELSALIO.WorkStation.Otm.OperationContext;
 using MELSALIO.WorkStation.Otm.Template;
 using Xunit;
+using static MELSALIO.WorkStation.Lon.DrfImporterOld.Tests.Server;
 
 namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 {
@@ -15,11 +16,6 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 		// The sample kit (scope 3) lands in this package; its files in the drf_ type of its version.
 		private const string Sample = "public.lon.types.80000c0000000000.";
 		private const string SampleId = "80:00:0C:00:00:00:00:00";
-
-		private static T Get<T>(InMemoryOperationContext ctx, string fullName) where T : class
-		{
-			return ctx.GetObject(DrfHelper.OtmFullNameToPath(fullName, ctx.DefaultServerPath)) as T;
-		}
 
 		/// <summary>Any of the sample's types; its drf_ type is left out, as MapFactory keeps every map of the process and saves it to each server.</summary>
 		private static bool HasSampleTypes(InMemoryOperationContext ctx)

@@ -25,7 +25,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 
 		private IClientObject Get(string fullName)
 		{
-			return ctx.GetObject(DrfHelper.OtmFullNameToPath(fullName, ctx.DefaultServerPath));
+			return Server.Get<IClientObject>(ctx, fullName);
 		}
 
 		private List<string> Names()
@@ -49,14 +49,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 			IList<IImportableType> types = importer.Load(Kits.Folder("sample"), ctx, ctx.DefaultServerPath, false);
 			Assert.Equal(new[] { "80:00:0C:00:00:00:00:00" }, importer.LoadedDrfList);
 			Assert.Empty(importer.SkippedDrfList);
-			var known = new KnownLonTypes(ctx, ctx.DefaultServerPath, false);
-			foreach (IImportableType type in types)
-			{
-				IInheritableType imported;
-				string message;
-				Assert.True(type.Import(ctx, known, out imported, out message, ctx.DefaultServerPath), type.FullOtmName + ": " + message);
-				Assert.Equal(type.FullOtmName, imported.FullName, ignoreCase: true);
-			}
+			Server.ImportAll(ctx, types);
 			return types;
 		}
 

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using MELSALIO.WorkStation.Lon.Common;
+using MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter;
+using MELSALIO.WorkStation.Otm.OperationContext;
+using MELSALIO.WorkStation.Otm.Template;
 using Xunit;
 
 // src keeps process-wide static state (DrfManager, FieldFactory, FieldCache, FormatManager,
@@ -30,6 +33,28 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 		public void ReportProgressError(int percentage, string message, string details)
 		{
 			Errors.Add(message + details);
+		}
+	}
+
+	public static class Server
+	{
+		/// <summary>The server object of that full name as T, or null.</summary>
+		public static T Get<T>(IOperationContext ctx, string fullName) where T : class
+		{
+			return ctx.GetObject(DrfHelper.OtmFullNameToPath(fullName, ctx.DefaultServerPath)) as T;
+		}
+
+		/// <summary>Imports each loaded type as a host does; every import succeeds under its own name.</summary>
+		public static void ImportAll(IOperationContext ctx, IEnumerable<IImportableType> types)
+		{
+			var known = new KnownLonTypes(ctx, ctx.DefaultServerPath, false);
+			foreach (IImportableType type in types)
+			{
+				IInheritableType imported;
+				string message;
+				Assert.True(type.Import(ctx, known, out imported, out message, ctx.DefaultServerPath), type.FullOtmName + ": " + message);
+				Assert.Equal(type.FullOtmName, imported.FullName, ignoreCase: true);
+			}
 		}
 	}
 
