@@ -58,10 +58,5 @@ namespace MELSALIO.WorkStation.IntegrationObjects.Simple.Communication
 				return string.Join(".", segments.Skip(1).Select(s => s.Key));
 			}
 		}
-
-		public override string ToString()
-		{
-			return root + string.Concat(segments.Select(s => "/" + s.Key + "[" + s.Value + "]"));
-		}
 	}
 }

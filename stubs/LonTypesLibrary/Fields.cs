@@ -317,15 +317,9 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 			: base(LonTypeConstants.LonTypesEnumeration, string.Empty, string.Empty, unit)
 		{
 			Scope = scope;
-			Min = min;
-			Max = max;
 		}
 
 		public byte Scope { get; private set; }
-
-		public int Min { get; private set; }
-
-		public int Max { get; private set; }
 
 		/// <summary>Index of the enumeration in its catalog.</summary>
 		public ushort Index { get; set; }
@@ -339,10 +333,7 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 		public NvtProxy(byte scope, string name)
 			: base(LonTypeConstants.LonTypesNvt, name, string.Empty, string.Empty)
 		{
-			Scope = scope;
 		}
-
-		public byte Scope { get; private set; }
 
 		/// <summary>Index of the referenced NVT.</summary>
 		public ushort Index { get; set; }

@@ -124,7 +124,6 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 			Catalog = catalog;
 			Index = index;
 			Name = name;
-			HeaderName = headerName;
 			Description = description;
 			Key = key;
 		}
@@ -134,8 +133,6 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 		public int Index { get; private set; }
 
 		public string Name { get; private set; }
-
-		public string HeaderName { get; private set; }
 
 		public string Description { get; private set; }
 
@@ -169,12 +166,12 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 			cptReferences.Add(reference);
 		}
 
-		/// <summary>A copy with its own copies of the references, which point to the copy.</summary>
+		/// <summary>A copy with its own copies of the references.</summary>
 		public object Clone()
 		{
 			var copy = (Fpt)MemberwiseClone();
-			copy.nvtReferences = nvtReferences.Select(r => (NvtReference)r.CloneFor(copy)).ToList();
-			copy.cptReferences = cptReferences.Select(r => (CptReference)r.CloneFor(copy)).ToList();
+			copy.nvtReferences = nvtReferences.Select(r => (NvtReference)r.Clone()).ToList();
+			copy.cptReferences = cptReferences.Select(r => (CptReference)r.Clone()).ToList();
 			return copy;
 		}
 	}
@@ -215,10 +212,8 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 	{
 		public NvtReference(ushort index, string name, string description, NvtRefOptions options)
 		{
-			Index = index;
 			Name = name;
 			Description = description;
-			Fpt = options.Fpt;
 			Principal = options.Principal;
 			Mandatory = options.Mandatory;
 			Input = options.Input;
@@ -229,15 +224,11 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 			Member = options.Member;
 		}
 
-		public int Index { get; private set; }
-
 		public string Name { get; private set; }
 
 		public string Description { get; private set; }
 
 		public Catalog Catalog { get; set; }
-
-		public Fpt Fpt { get; private set; }
 
 		public bool Principal { get; private set; }
 
@@ -258,13 +249,6 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 		public object Clone()
 		{
 			return MemberwiseClone();
-		}
-
-		internal NvtReference CloneFor(Fpt fpt)
-		{
-			var copy = (NvtReference)MemberwiseClone();
-			copy.Fpt = fpt;
-			return copy;
 		}
 	}
 

@@ -15,7 +15,7 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 		Sns = 5
 	}
 
-	/// <summary>An 8-byte program id with value equality; its text form is "80:00:0C:41:0A:04:04:1A".</summary>
+	/// <summary>An 8-byte program id with value equality; its text form (ToString) is "80:00:0C:41:0A:04:04:1A".</summary>
 	public class ProgramId
 	{
 		private readonly byte[] bytes = new byte[8];
@@ -34,9 +34,10 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 			}
 		}
 
+		/// <summary>The colon form, or "Standard" (the standard package's name) for the all-zero id.</summary>
 		public string Name
 		{
-			get { return string.Join(":", bytes.Select(b => b.ToString("X2"))); }
+			get { return Number == 0 ? "Standard" : ToString(); }
 		}
 
 		public string Id
@@ -52,12 +53,12 @@ namespace MELSALIO.WorkStation.Lon.LonTypesLibrary.Types
 		/// <summary>The id's package under public.lon.types: 16 lower-case hex digits, or "standard" when all zero.</summary>
 		internal string PackageName
 		{
-			get { return Number == 0 ? "standard" : Name.Replace(":", string.Empty).ToLowerInvariant(); }
+			get { return Name.Replace(":", string.Empty).ToLowerInvariant(); }
 		}
 
 		public override string ToString()
 		{
-			return Name;
+			return string.Join(":", bytes.Select(b => b.ToString("X2")));
 		}
 
 		public override bool Equals(object obj)

@@ -1,6 +1,7 @@
 // Stand-in for the workstation's object server: property declarations (parameters and variables)
 // with their init values, units, runtime flags and file content; property type enum and range entries.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Xml.Linq;
 using MELSALIO.WorkStation.Otm.OperationContext.Entities;
@@ -13,6 +14,7 @@ namespace MELSALIO.WorkStation.Otm.Template
 	{
 		private readonly UnitDeclaration unitDeclaration = new UnitDeclaration();
 		private byte[] fileContent;
+		private List<PropertyDeclaration> adoptingDeclarations;
 
 		public string Name { get; internal set; }
 
@@ -58,14 +60,27 @@ namespace MELSALIO.WorkStation.Otm.Template
 			unitDeclaration.Configurability = configurability;
 		}
 
+		/// <summary>A copy handed out by a derived type joins that type's declarations, so the file is the type's alone.</summary>
 		public Stream GetFileWriteStream()
 		{
+			if (adoptingDeclarations != null && !adoptingDeclarations.Contains(this))
+			{
+				adoptingDeclarations.Add(this);
+			}
+
 			return new SystemPtFileStream(bytes => fileContent = bytes);
 		}
 
 		public Stream GetFileReadStream()
 		{
 			return fileContent == null ? null : new MemoryStream(fileContent, false);
+		}
+
+		internal PropertyDeclaration CopyFor(List<PropertyDeclaration> declarations)
+		{
+			var copy = (PropertyDeclaration)MemberwiseClone();
+			copy.adoptingDeclarations = declarations;
+			return copy;
 		}
 
 		internal virtual XElement ToXml()
@@ -190,12 +205,9 @@ namespace MELSALIO.WorkStation.Otm.Template
 	{
 		public PropertyTypeEnumDeclaration(IPropertyType owner, string name, int value)
 		{
-			Owner = owner;
 			Name = name;
 			Value = value;
 		}
-
-		public IPropertyType Owner { get; private set; }
 
 		public string Name { get; private set; }
 
@@ -207,12 +219,9 @@ namespace MELSALIO.WorkStation.Otm.Template
 	{
 		public PropertyTypeRangeDeclaration(IPropertyType owner, string min, string max)
 		{
-			Owner = owner;
 			Min = min;
 			Max = max;
 		}
-
-		public IPropertyType Owner { get; private set; }
 
 		public string Min { get; private set; }
 

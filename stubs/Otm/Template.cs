@@ -75,7 +75,7 @@ namespace MELSALIO.WorkStation.Otm.Template
 
 		T CreatePropertyDeclaration<T>(string tabName, string groupName, string name, string typeName, bool replaceExisting) where T : PropertyDeclaration, new();
 
-		/// <summary>The own declaration of that name, else the inherited one, else null.</summary>
+		/// <summary>The own declaration of that name, else a copy of the inherited one (which becomes this type's own when a file is written through it), else null.</summary>
 		IPropertyBaseDeclaration GetPropertyDeclaration(string name);
 
 		IPropertyTabDeclaration GetPropertyTabDeclaration(string name);
@@ -143,7 +143,7 @@ namespace MELSALIO.WorkStation.Otm.Template
 		/// <summary>Sets Unit from "category.unit" (e.g. "40.1") and the unit's configurability.</summary>
 		void SetUnitFromSerialization(string unit, ConfigurabilityEnum configurability);
 
-		/// <summary>A stream whose bytes become the file content when it is closed.</summary>
+		/// <summary>A stream whose bytes become the file content when it is closed; the file belongs to the type the declaration was asked through.</summary>
 		Stream GetFileWriteStream();
 
 		/// <summary>A stream over the file content, null when there is none.</summary>
@@ -153,8 +153,6 @@ namespace MELSALIO.WorkStation.Otm.Template
 	public interface IParameterPropertyDeclaration : IPropertyDeclaration
 	{
 		bool Unique { get; set; }
-
-		bool IsRTWriteable { get; set; }
 	}
 
 	public interface IVariablePropertyDeclaration : IPropertyDeclaration
@@ -192,8 +190,6 @@ namespace MELSALIO.WorkStation.Otm.Template
 
 	public interface IPropertyInstanceDeclaration
 	{
-		string Name { get; }
-
 		object Value { get; set; }
 	}
 }

@@ -32,11 +32,6 @@ namespace MELSALIO.WorkStation.Otm
 		{
 			get { return Server.PathOf(FullName); }
 		}
-
-		public override string ToString()
-		{
-			return FullName;
-		}
 	}
 
 	public class Package : ServerObject
@@ -160,7 +155,8 @@ namespace MELSALIO.WorkStation.Otm.Template
 
 		public IPropertyBaseDeclaration GetPropertyDeclaration(string name)
 		{
-			return AllDeclarations().Find(d => InMemoryOperationContext.Same(d.Name, name));
+			var declaration = AllDeclarations().Find(d => InMemoryOperationContext.Same(d.Name, name));
+			return declaration == null || declarations.Contains(declaration) ? declaration : declaration.CopyFor(declarations);
 		}
 
 		public IList<IPropertyBaseDeclaration> GetPropertyDeclarations()
