@@ -50,7 +50,6 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
                 // are all read from application files.
                 if (type == DithType.DithFpt)
                 {
-                    GetVersion(parser, registry, registry, DrfFileType.DrfFileTypeFunctionalProfile, fileNumber);
                     ReadOneFile(parser, DrfFileType.DrfFileTypeFunctionalProfile, context, serverPath, fileNumber, registry, registry, typeNumber, type, false);
                 }
                 else

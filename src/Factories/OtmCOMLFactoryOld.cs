@@ -71,7 +71,8 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Factories
 
 		/// <summary>
 		/// Structure and union instances become containers holding their child instances; any other
-		/// instance becomes a plain field that only carries its type's full name.
+		/// instance becomes a plain field that only carries its type's full name. Every field keeps
+		/// the hidden flag it was declared with.
 		/// </summary>
 		private static Field GetField(DeclaredInstanceDeclaration instance)
 		{
@@ -95,6 +96,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Factories
 				field.TypeName = instance.TypeName;
 			}
 
+			field.IsHidden = (instance.Flags & 2) != 0; // OIFLAG_HIDDEN
 			int startByte;
 			var byteOffset = instance.GetPropertyInstanceDeclaration("ByteOffset");
 			if (byteOffset != null &&
