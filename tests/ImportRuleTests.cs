@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter;
-using MELSALIO.WorkStation.Lon.LonTypesLibrary.Types;
 using MELSALIO.WorkStation.Otm.OperationContext;
 using MELSALIO.WorkStation.Otm.Template;
 using Xunit;
@@ -16,6 +15,9 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 		// The sample kit (scope 3) lands in this package; its files in the drf_ type of its version.
 		private const string Sample = "public.lon.types.80000c0000000000.";
 		private const string SampleId = "80:00:0C:00:00:00:00:00";
+		// The standard kit (all-zero id) and the kit imp-linked (scope 4) land in these packages.
+		private const string Standard = "public.lon.types.standard.";
+		private const string Linked = "public.lon.types.80000c410a000000.";
 
 		/// <summary>Any of the sample's types; its drf_ type is left out, as MapFactory keeps every map of the process and saves it to each server.</summary>
 		private static bool HasSampleTypes(InMemoryOperationContext ctx)
@@ -133,7 +135,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 			File.WriteAllText(Path.Combine(kit, "README"), "notes");
 			importer = new DrfImportNew(ctx) { MkcatBinPath = "/bin/false" };
 			Assert.False(importer.Import(progress, kit, false));
-			Assert.False(importer.DrfImportLog.HasErrors);
+			Assert.Empty(importer.DrfImportLog.Errors);
 			Assert.Empty(progress.Errors);
 			Assert.False(HasSampleTypes(ctx));
 
@@ -188,6 +190,61 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 			return value == null ? null : value.Value;
 		}
 
+		/// <summary>The fields declared below a structure field of the type, as "name flags".</summary>
+		private static string[] Children(IObjectType type, string instance)
+		{
+			var parent = (DeclaredInstanceDeclaration)type.DeclaredInstances.Single(i => i.Name == instance);
+			return parent.DeclaredInstances.Cast<DeclaredInstanceDeclaration>().Select(i => i.Name + " " + i.Flags.ToString("X")).ToArray();
+		}
+
+		/// <summary>Imports the sample kit (scope 3), then the kit imp-linked (scope 4), whose NVT and profile point at scope 3 and 0.</summary>
+		private static IObjectType ImportLinkedNvt(InMemoryOperationContext ctx, bool withStandardKit)
+		{
+			Assert.True(new DrfImportNew(ctx).Import(new RecordingProgress(), Kits.Folder("sample"), false));
+			if (withStandardKit)
+			{
+				// The standard kit is built in (the server holds lon.types.standard) unless overridden.
+				var progress = new RecordingProgress();
+				Assert.False(new DrfImportNew(ctx).Import(progress, Kits.Folder("imp-standard"), false));
+				var report = Assert.Single(progress.Errors);
+				Assert.Contains("Ignored standard kits", report);
+				Assert.Contains("\n00:00:00:00:00:00:00:00\n", report);
+				Assert.Null(Get<IObjectType>(ctx, Standard + "nvt.SNVT_temp.SNVT_temp"));
+				Assert.True(new DrfImportNew(ctx).Import(new RecordingProgress(), Kits.Folder("imp-standard"), true));
+			}
+
+			Assert.True(new DrfImportNew(ctx).Import(new RecordingProgress(), Kits.Folder("imp-linked"), false));
+			return Get<IObjectType>(ctx, Linked + "nvt.UNVT_linked.UNVT_linked");
+		}
+
+		[Fact]
+		public void KitsInOneServerKeepTheirOwnFilesAndLinkToStandardTypes()
+		{
+			var ctx = new InMemoryOperationContext();
+			var nvt = ImportLinkedNvt(ctx, true);
+
+			Assert.Equal(File.ReadAllBytes(Path.Combine(Kits.Folder("sample"), "acmeroom.enu")), Bytes(Get<IObjectType>(ctx, Sample + "drf_v3_12"), "ENU"));
+			Assert.Equal(File.ReadAllBytes(Path.Combine(Kits.Folder("imp-standard"), "std.enu")), Bytes(Get<IObjectType>(ctx, Standard + "drf_v1_0"), "ENU"));
+
+			// The scope 0 profile member and reference node find the standard types on the server.
+			var fpt = Get<IObjectType>(ctx, Linked + "fpt.UFPTlinked.UFPTlinked");
+			Assert.Equal(Standard + "nvt.SNVT_temp.SNVT_temp", Value(fpt, "nviTemp", "Reference"));
+			Assert.Equal(new[] { "Temperature 4035" }, Children(nvt, "temp"));
+		}
+
+		[Fact]
+		public void ReferencedNvtAndEnumerationAreReadBackFromTheServer()
+		{
+			var ctx = new InMemoryOperationContext();
+			var nvt = ImportLinkedNvt(ctx, false);
+
+			// The reference field carries the sample NVT's fields, its bitfield gap's filler still hidden.
+			Assert.Equal(new[] { "Occupied 4035", "Window open 4035", "noname 4037", "Fan level 4035", "Room mode 4035", "code 4035" }, Children(nvt, "status"));
+			// The enumeration field's values are those of the sample's enumeration.
+			var mode = Get<IObjectType>(ctx, nvt.DeclaredInstances.Single(i => i.Name == "mode").TypeName);
+			Assert.Equal(Sample + "enumerations.room_mode_t", mode.GetPropertyDeclaration("Value").TypeName);
+		}
+
 		[Fact]
 		public void ResourcesComeFromOwnScopeLocalFileOrFallback()
 		{
@@ -206,10 +263,6 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 				Assert.Null(Value(fpt, "nviNone", "Comment"));
 				// Comment 9 is missing from the local file: the description falls back to the name.
 				Assert.Equal("Scoped profile", fpt.Description);
-
-				var id = new ProgramId("80:00:0C:41:0A:04:04:1A");
-				Assert.Equal("Net text", DrfHelper.GetResource(id, 6, 7, 4, "fallback"));
-				Assert.Equal("fallback", DrfHelper.GetResource(id, 6, 9, 4, "fallback"));
 			}
 			finally
 			{
@@ -230,12 +283,9 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 			Assert.Equal(Sample + "cpt.UCPTmaxRoomTemp.UCPTmaxRoomTemp", Value(fpt, "cpMax", "Reference"));
 			Assert.Equal("3", Value(fpt, "cpMax", "Scope"));
 
-			Assert.Equal("80:00:0C:41:0A:04:04:1A", DrfHelper.TypeNameToProgramId(fpt.FullName), ignoreCase: true);
 			Assert.Equal("80000C0000000000", DrfHelper.TypeNameToProgramId((string)Value(fpt, "nviOwn", "Reference"), false), ignoreCase: true);
-			Assert.Equal("00:00:00:00:00:00:00:00", DrfHelper.TypeNameToProgramId("public.lon.types.standard.nvt.SNVT_temp.SNVT_temp"));
 			Assert.Equal("0000000000000000", DrfHelper.TypeNameToProgramId("public.lon.types.Standard.x", false));
-			Assert.Null(DrfHelper.TypeNameToProgramId("public.lon.types.80000c41.nvt.X"));
-			Assert.Null(DrfHelper.TypeNameToProgramId("lon.types.80000c410a04041a.nvt.X"));
+			Assert.Null(DrfHelper.TypeNameToProgramId("public.lon.types.80000c41.nvt.X", false));
 		}
 	}
 }

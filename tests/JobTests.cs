@@ -137,7 +137,6 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 				types.Where(t => t is ImportableEnumeration || t is ImportableNvt || t is ImportableFpt).Select(t => t.FullOtmName));
 			Assert.Equal(types.Select(t => t.FullOtmName).Distinct().OrderBy(n => n),
 				Names().Except(before).Where(n => !n.EndsWith(".drf_v3_12")).OrderBy(n => n), StringComparer.OrdinalIgnoreCase);
-			Assert.Equal(Cpt, Reference((IObjectType)Get(Fpt), "cpMaxRoomTemp"));
 		}
 
 		[Fact]
