@@ -197,22 +197,9 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 			return parent.DeclaredInstances.Cast<DeclaredInstanceDeclaration>().Select(i => i.Name + " " + i.Flags.ToString("X")).ToArray();
 		}
 
-		/// <summary>Imports the sample kit (scope 3), then the kit imp-linked (scope 4), whose NVT and profile point at scope 3 and 0.</summary>
-		private static IObjectType ImportLinkedNvt(InMemoryOperationContext ctx, bool withStandardKit)
+		/// <summary>Imports the kit imp-linked (scope 4), whose NVT and profile point at scope 3 and 0; returns its NVT.</summary>
+		private static IObjectType ImportLinkedNvt(InMemoryOperationContext ctx)
 		{
-			Assert.True(new DrfImportNew(ctx).Import(new RecordingProgress(), Kits.Folder("sample"), false));
-			if (withStandardKit)
-			{
-				// The standard kit is built in (the server holds lon.types.standard) unless overridden.
-				var progress = new RecordingProgress();
-				Assert.False(new DrfImportNew(ctx).Import(progress, Kits.Folder("imp-standard"), false));
-				var report = Assert.Single(progress.Errors);
-				Assert.Contains("Ignored standard kits", report);
-				Assert.Contains("\n00:00:00:00:00:00:00:00\n", report);
-				Assert.Null(Get<IObjectType>(ctx, Standard + "nvt.SNVT_temp.SNVT_temp"));
-				Assert.True(new DrfImportNew(ctx).Import(new RecordingProgress(), Kits.Folder("imp-standard"), true));
-			}
-
 			Assert.True(new DrfImportNew(ctx).Import(new RecordingProgress(), Kits.Folder("imp-linked"), false));
 			return Get<IObjectType>(ctx, Linked + "nvt.UNVT_linked.UNVT_linked");
 		}
@@ -221,7 +208,16 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 		public void KitsInOneServerKeepTheirOwnFilesAndLinkToStandardTypes()
 		{
 			var ctx = new InMemoryOperationContext();
-			var nvt = ImportLinkedNvt(ctx, true);
+			Assert.True(new DrfImportNew(ctx).Import(new RecordingProgress(), Kits.Folder("sample"), false));
+			// The standard kit is built in (the server holds lon.types.standard) unless overridden.
+			var progress = new RecordingProgress();
+			Assert.False(new DrfImportNew(ctx).Import(progress, Kits.Folder("imp-standard"), false));
+			var report = Assert.Single(progress.Errors);
+			Assert.Contains("Ignored standard kits", report);
+			Assert.Contains("\n00:00:00:00:00:00:00:00\n", report);
+			Assert.Null(Get<IObjectType>(ctx, Standard + "nvt.SNVT_temp.SNVT_temp"));
+			Assert.True(new DrfImportNew(ctx).Import(new RecordingProgress(), Kits.Folder("imp-standard"), true));
+			var nvt = ImportLinkedNvt(ctx);
 
 			Assert.Equal(File.ReadAllBytes(Path.Combine(Kits.Folder("sample"), "acmeroom.enu")), Bytes(Get<IObjectType>(ctx, Sample + "drf_v3_12"), "ENU"));
 			Assert.Equal(File.ReadAllBytes(Path.Combine(Kits.Folder("imp-standard"), "std.enu")), Bytes(Get<IObjectType>(ctx, Standard + "drf_v1_0"), "ENU"));
@@ -236,7 +232,8 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 		public void ReferencedNvtAndEnumerationAreReadBackFromTheServer()
 		{
 			var ctx = new InMemoryOperationContext();
-			var nvt = ImportLinkedNvt(ctx, false);
+			Assert.True(new DrfImportNew(ctx).Import(new RecordingProgress(), Kits.Folder("sample"), false));
+			var nvt = ImportLinkedNvt(ctx);
 
 			// The reference field carries the sample NVT's fields, its bitfield gap's filler still hidden.
 			Assert.Equal(new[] { "Occupied 4035", "Window open 4035", "noname 4037", "Fan level 4035", "Room mode 4035", "code 4035" }, Children(nvt, "status"));
