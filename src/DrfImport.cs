@@ -195,10 +195,14 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 
                 // Format files resolve their program id by file name, through the map GetVersion
                 // filled from the language and type files. A format file with no language or type
-                // file of the same base name throws KeyNotFoundException.
+                // file of the same base name has no program id and is not read.
                 if (fileType == DrfFileType.DrfFileTypeFormat)
                 {
                     string fileName = System.IO.Path.GetFileNameWithoutExtension(file.sFileName);
+                    if (!programIds.ContainsKey(fileName))
+                    {
+                        return;
+                    }
                     resolvedProgramId = programIds[fileName];
                     resolvedVersion = "v" + versions[resolvedProgramId];
                 }

@@ -347,8 +347,10 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 			};
 
 			mkcatProcess.Start();
-			// mkcat gets 5 seconds; a timeout or a nonzero exit code fails the import. Standard
-			// output and error are redirected but never read.
+			// Standard output and error are read and dropped, so mkcat never blocks on a full pipe.
+			mkcatProcess.BeginOutputReadLine();
+			mkcatProcess.BeginErrorReadLine();
+			// mkcat gets 5 seconds; a timeout or a nonzero exit code fails the import.
 			if (!mkcatProcess.WaitForExit(5000) || mkcatProcess.ExitCode != 0)
 			{
 				DrfImportLog.AddError(Resources.DrfImportMkcatError);
@@ -508,7 +510,11 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 					string progIdFileName = System.IO.Path.GetFileNameWithoutExtension(drfFile.sFileName);
 					// Format files carry no version, so their program ID comes from the language
 					// or type file with the same base name recorded by GetVersion. If no such file
-					// exists, the dictionary lookup throws.
+					// exists, the format file is not read.
+					if (!programIds.ContainsKey(progIdFileName))
+					{
+						return;
+					}
 					progIdAsString = programIds[progIdFileName];
 					version = "v" + versions[progIdAsString];
 				}

@@ -1,4 +1,5 @@
 using System.Linq;
+using MELSALIO.WorkStation.Lon.DrfImporterOld.Format;
 using MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter;
 using MELSALIO.WorkStation.Otm.OperationContext;
 using MELSALIO.WorkStation.Otm.Template;
@@ -120,6 +121,9 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 			Assert.Equal(new object[] { "1", "0", "1", "1" }, Values(Inst(bits, "b2"), layout));
 			Assert.Equal(0x4037, ((DeclaredInstanceDeclaration)Inst(bits, "noname")).Flags);
 			Assert.Equal(0x4035, ((DeclaredInstanceDeclaration)Inst(bits, "b1")).Flags);
+
+			// A signed bitfield keeps its negative minimum.
+			Assert.Equal(new object[] { "-4", "3" }, Values(Inst(Get<IObjectType>(Pkg + "nvt.UNVT_sbits.UNVT_sbits"), "sb"), "Minimum", "Maximum"));
 		}
 
 		[Fact]
@@ -149,6 +153,25 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 			Assert.Equal(new object[] { "-128", "127", "8" }, Values(code, "Minimum", "Maximum", "Size"));
 			Assert.Equal(new object[] { "0", "255" }, Values(Inst(coded, "ucode"), "Minimum", "Maximum"));
 			Assert.Equal("lon.types.Array", Inst(coded, "raw").TypeName);
+
+			// "%%" is an escaped percent, not a placeholder: UNVT_text's "%s %%done" has no numeric one, and in
+			// TEXT("%% %c %d",code2,code) code is the second argument, not the start of code2.
+			var escaped = Get<IObjectType>(Pkg + "nvt.UNVT_escaped.UNVT_escaped");
+			Assert.Equal(Pkg + "flds.String_max1", Inst(escaped, "code2").TypeName);
+			Assert.Equal("lon.types.Integer", TypeOf(Inst(escaped, "code")).BaseTypeName);
+			// Text before the opening quote is no part of the format; without a name the first placeholder counts.
+			Assert.Equal("lon.types.Integer", TypeOf(Inst(Get<IObjectType>(Pkg + "nvt.UNVT_padded.UNVT_padded"), "n")).BaseTypeName);
+			Assert.True(new PrintfFormat("\"%d\",n").IsNumeric());
+		}
+
+		[Fact]
+		public void StandardReferenceUnion_TakesTheIndexFromReference_AndTheFieldsFromPresentation()
+		{
+			// Presentation comes first in the union; Reference points at UNVT_bits, the kit's second NVT.
+			var std = Import("nvt.UNVT_std.UNVT_std");
+
+			Assert.Equal("2", ((IPropertyDeclaration)std.GetPropertyDeclaration("Index")).InitValue.ToString());
+			Assert.Equal(new[] { "shown" }, std.DeclaredInstances.Select(i => i.Name));
 		}
 
 		[Fact]

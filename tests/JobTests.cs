@@ -94,6 +94,16 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 			Assert.Equal(TempNvt, Reference(fpt, "nviRoomTemp"));
 			Assert.Equal(StatusNvt, Reference(fpt, "nvoRoomStatus"));
 			Assert.Equal(Cpt, Reference(fpt, "cpMaxRoomTemp"));
+
+			// A format file with no language or type file of its base name is passed over, and mkcat
+			// may write more than a pipe holds.
+			string mkcat = Path.Combine(Path.GetTempPath(), "mkcat-" + Guid.NewGuid().ToString("N"));
+			// A copy keeps the stand-in's run bit; it writes 200 kB to each pipe, then runs the stand-in.
+			File.Copy(importer.MkcatBinPath, mkcat);
+			File.WriteAllText(mkcat, "#!/bin/sh\nhead -c 200000 /dev/zero\nhead -c 200000 /dev/zero >&2\nexec '" + importer.MkcatBinPath + "'\n");
+			var other = new InMemoryOperationContext();
+			Assert.True(new DrfImportNew(other) { MkcatBinPath = mkcat }.Import(new RecordingProgress(), Kits.SampleWithStrayFormatFile(), false));
+			Assert.NotNull(Server.Get<IObjectType>(other, TempNvt));
 		}
 
 		[Fact]
@@ -137,6 +147,9 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 				types.Where(t => t is ImportableEnumeration || t is ImportableNvt || t is ImportableFpt).Select(t => t.FullOtmName));
 			Assert.Equal(types.Select(t => t.FullOtmName).Distinct().OrderBy(n => n),
 				Names().Except(before).Where(n => !n.EndsWith(".drf_v3_12")).OrderBy(n => n), StringComparer.OrdinalIgnoreCase);
+
+			// A format file with no language or type file of its base name is passed over.
+			Assert.Contains(new LonTypesImporter().Load(Kits.SampleWithStrayFormatFile(), ctx, ctx.DefaultServerPath, false), t => t.FullOtmName == TempNvt);
 		}
 
 		[Fact]

@@ -77,5 +77,14 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Tests
 			}
 			return target;
 		}
+
+		/// <summary>A copy of the sample kit with a format file whose base name no language or type file has, in its catalog too.</summary>
+		public static string SampleWithStrayFormatFile()
+		{
+			string kit = Copy("sample");
+			File.WriteAllText(Path.Combine(kit, "stray.fmt"), "UNVT_stray: TEXT(\"%d\",n);\n");
+			File.AppendAllText(Path.Combine(kit, "catalog.cat"), "stray.fmt\n");
+			return kit;
+		}
 	}
 }

@@ -789,8 +789,8 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Factories
         }
 
         /// <summary>
-        /// The limits are cast to ushort for the integer, while the min and max strings keep the
-        /// unconverted values.
+        /// The limits of an unsigned bitfield are cast to ushort for the integer, those of a signed
+        /// one keep their sign; the min and max strings keep the unconverted values.
         /// </summary>
         private static Field CreateBitfield(FieldInformation fs, byte bfSize, byte bitOffset, bool bitSigned, long minValid, long maxValid, short scaleA, short scaleB, short scaleC, bool createType, bool isHidden)
         {
@@ -801,8 +801,8 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Factories
                 scaleA,
                 scaleB,
                 scaleC,
-                (ushort)minValid,
-                (ushort)maxValid,
+                bitSigned ? (int)minValid : (ushort)minValid,
+                bitSigned ? (int)maxValid : (ushort)maxValid,
                 false,
                 0,
                 string.Empty);

@@ -3,6 +3,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Format
 	using System;
 	using System.Linq;
 	using System.Collections.Generic;
+	using System.Text.RegularExpressions;
 
 	/// <summary>
 	/// Splits a quoted printf-style format from its trailing argument list and tells which
@@ -116,11 +117,17 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Format
 		{
 			IList<PlaceHolderType> placeHolderTypes = new List<PlaceHolderType>();
 
-			// Every '%' is matched, so "%%" also adds an entry, usually No.
+			// An escaped "%%" is skipped whole and adds no entry.
 			for (var integer = 0; integer < Format.Length; integer++)
 			{
 				if (Format[integer] == '%')
 				{
+					if (integer + 1 < Format.Length && Format[integer + 1] == '%')
+					{
+						integer++;
+						continue;
+					}
+
 					placeHolderTypes.Add(MatchPlaceHolder(integer));
 				}
 			}
@@ -128,18 +135,19 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Format
 		}
 
 		/// <summary>
-		/// Without an argument list the first placeholder is used. Otherwise the number is the
-		/// count of commas before the name; with the list ",a,b", b gives 2. A count of zero gives
-		/// -1.
+		/// Without an argument list or a name the first placeholder is used. Otherwise the number
+		/// is the count of commas before the name, matched as a whole word; with the list ",a,b",
+		/// b gives 2. A count of zero gives -1.
 		/// </summary>
 		private int GetArgumentindex(string argumentName)
 		{
-			if (string.IsNullOrEmpty(Arguments))
+			if (string.IsNullOrEmpty(Arguments) || argumentName == null)
 			{
 				return 1;
 			}
 
-			var argumentIndex = Arguments.IndexOf(argumentName, StringComparison.InvariantCulture);
+			var argumentMatch = Regex.Match(Arguments, "(?<!\\w)" + Regex.Escape(argumentName) + "(?!\\w)");
+			var argumentIndex = argumentMatch.Success ? argumentMatch.Index : -1;
 
 			var argumentNumber = 0;
 			for (var index = 0; index < argumentIndex; index++)
@@ -158,11 +166,17 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Format
 			var placeHolderCount = 0;
 			var outerIndex = 0;
 			// When no placeholder has the wanted number, the loop ends at Format.Length and the
-			// match gives No.
+			// match gives No. An escaped "%%" is skipped whole and not counted.
 			for (; outerIndex < Format.Length; outerIndex++)
 			{
 				if (Format[outerIndex] == '%')
 				{
+					if (outerIndex + 1 < Format.Length && Format[outerIndex + 1] == '%')
+					{
+						outerIndex++;
+						continue;
+					}
+
 					placeHolderCount++;
 
 					if (placeHolderCount == placeHolderIndex)
@@ -216,9 +230,8 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Format
 			
 			try
 			{
-				// Substring takes startArguments as a length from the first quote, so Format
-				// reaches past the closing quote whenever the first quote is not at index 0.
-				Format = completeFormatString.Substring(startFormat, startArguments);
+				// Format runs from the first quote to the last one, both included.
+				Format = completeFormatString.Substring(startFormat, startArguments - startFormat);
 				Arguments = (completeFormatString.Length == startArguments) ? null : completeFormatString.Substring(startArguments, completeFormatString.Length - startArguments);
 			}
 			catch (System.ArgumentOutOfRangeException)

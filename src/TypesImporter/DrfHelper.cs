@@ -539,7 +539,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
 
             // StartsWith here is culture-sensitive and case-sensitive; only children named like
             // "drf_v002_14" count as map types.
-            var types = searchTypes.Where(item => item.Name.StartsWith("drf_v")).ToList();
+            var types = (searchTypes ?? new List<IClientObject>()).Where(item => item.Name.StartsWith("drf_v")).ToList();
 
             // if latest drf maps are not present look into olderlocation- publc.lon
             if (!types.Any())
@@ -548,7 +548,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
                 typeName = string.Format(CultureInfo.InvariantCulture, "{0}{1}", "public.", typesPath);
                 searchTypes = operationContext.GetChildren<IClientObject>(OtmFullNameToPath(typeName, serverPath), null);
 
-                types = searchTypes.Where(item => item.Name.StartsWith("drf_v")).ToList();
+                types = (searchTypes ?? new List<IClientObject>()).Where(item => item.Name.StartsWith("drf_v")).ToList();
             }
 
             if (!types.Any())

@@ -72,11 +72,12 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
             if (IsStandardReference(nvt.Container.Fields))
             {
                 objectType.AddInterfaceType("lon.types.IBehaveAsStandardNV");
-                // The index is read from field 0 and the fields from field 1 of the union,
-                // whatever order IsStandardReference matched the names in.
+                // The index is read from the Reference member and the fields from the
+                // Presentation member, in whichever order IsStandardReference matched them.
                 var union = (Container)nvt.Container.Fields[0];
-                index = ((LonStructure)union.Fields[0]).ReferenceNvtIndex;
-                container = (Container)union.Fields[1];
+                var reference = union.Fields[0].Name.Equals("Reference") ? 0 : 1;
+                index = ((LonStructure)union.Fields[reference]).ReferenceNvtIndex;
+                container = (Container)union.Fields[1 - reference];
             }
 
             // This check runs on nvt.Container itself, which the standard-reference branch above

@@ -306,10 +306,12 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
                 targetProperty.IsStatic = baseDeclaration.IsStatic;
                 targetProperty.Unit = baseDeclaration.Unit;
                 targetProperty.Scope = baseDeclaration.Scope;
-                // Dereferences both Runtime objects, so this throws if either declaration has no
-                // runtime at this point.
-                targetProperty.Runtime.RetainLevel.Value = baseDeclaration.Runtime.RetainLevel.Value;
-                targetProperty.Runtime.Forceable.Value = baseDeclaration.Runtime.Forceable.Value;
+                // The runtime flags are copied only when both declarations have a runtime.
+                if (targetProperty.Runtime != null && baseDeclaration.Runtime != null)
+                {
+                    targetProperty.Runtime.RetainLevel.Value = baseDeclaration.Runtime.RetainLevel.Value;
+                    targetProperty.Runtime.Forceable.Value = baseDeclaration.Runtime.Forceable.Value;
+                }
                 targetProperty.VariableReference = baseDeclaration.VariableReference;
             }
 
