@@ -171,10 +171,10 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 				}
 
 				Interlocked.Increment(ref numberOfTypesImported);
-				// Progress is count * 100 / (total - 1). For example, with 5 types the third gives
-				// 3 * 100 / 4 = 75. A single type reports 100 and avoids dividing by zero.
+				// Progress is count * 100 / total. For example, with 5 types the third gives
+				// 3 * 100 / 5 = 60. A single type reports 100.
 				int percentageCompleted = ImportableTypes.Count > 1
-											? ((numberOfTypesImported * 100) / (ImportableTypes.Count - 1))
+											? ((numberOfTypesImported * 100) / ImportableTypes.Count)
 											: 100;
 
 				if (importableType.IsRemoved())
@@ -331,7 +331,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 		/// <param name="tempFolderPath">The temporary folder that contains the DRF files.</param>
 		private bool CreateCatalogFile(string tempFolderPath)
 		{
-			var mkcatProcess = new Process
+			using var mkcatProcess = new Process
 			{
 				StartInfo =
 				{
@@ -350,9 +350,14 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld
 			// Standard output and error are read and dropped, so mkcat never blocks on a full pipe.
 			mkcatProcess.BeginOutputReadLine();
 			mkcatProcess.BeginErrorReadLine();
-			// mkcat gets 5 seconds; a timeout or a nonzero exit code fails the import.
+			// mkcat gets 5 seconds; a timeout, after which it is stopped, or a nonzero exit code
+			// fails the import.
 			if (!mkcatProcess.WaitForExit(5000) || mkcatProcess.ExitCode != 0)
 			{
+				if (!mkcatProcess.HasExited)
+				{
+					mkcatProcess.Kill(true);
+				}
 				DrfImportLog.AddError(Resources.DrfImportMkcatError);
 				return false;
 			}

@@ -22,6 +22,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Factories
                 cptName = dataTypeName;
             if (string.IsNullOrEmpty(cptDescription))
                 cptDescription = cptName;
+            cpt.Description = cptDescription;
             // Inherited properties get no fields of their own.
             if (!inherited)
             {

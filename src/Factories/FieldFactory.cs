@@ -997,7 +997,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Factories
 
                 if (System.IO.File.Exists(unitFile))
                 {
-                    XmlTextReader xmlTextReader = new XmlTextReader(unitFile);
+                    using XmlTextReader xmlTextReader = new XmlTextReader(unitFile);
                     xmlTextReader.XmlResolver = null;
                     while (xmlTextReader.Read())
                     {

@@ -86,9 +86,14 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.Format
                 format = line.Substring(0, dividerIndex);
                 const string descriptionBlock = "TEXT(";
                 int descrPos = line.ToUpper(CultureInfo.InvariantCulture).IndexOf(descriptionBlock, StringComparison.InvariantCulture);
+                // A line without a "TEXT(" block defines no format and is skipped.
+                if (descrPos < 0)
+                {
+                    return;
+                }
+
                 // Takes the text after "TEXT(" and drops the last two characters, assumed to close
-                // the block. If "TEXT(" is missing, the index is -1 and the start becomes 4, which
-                // still cuts a substring unless the line is too short.
+                // the block.
                 cghLine = line.Substring(descrPos + descriptionBlock.Length, line.Length - (descrPos + descriptionBlock.Length) - 2);
             }
             catch (ArgumentOutOfRangeException)

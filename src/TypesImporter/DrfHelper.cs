@@ -376,7 +376,7 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
                     return false;
                 }
 
-                XmlTextReader reader = new XmlTextReader(fullLocalResourcePath);
+                using XmlTextReader reader = new XmlTextReader(fullLocalResourcePath);
                 // Disabling the resolver stops the reader from fetching external DTDs or entities.
                 reader.XmlResolver = null;
 
@@ -626,6 +626,11 @@ namespace MELSALIO.WorkStation.Lon.DrfImporterOld.TypesImporter
                     return null;
                 }
                 catch (ArgumentOutOfRangeException)
+                {
+                    // If a name is shorter than the "drf_v" prefix.
+                    return null;
+                }
+                catch (IndexOutOfRangeException)
                 {
                     // If there is less than two segments to a version string.
                     return null;
